@@ -1,0 +1,14 @@
+namespace BriviNex.PicoOpc.UA
+{
+////////////////////////////////////////////////////////////////////////////////
+/// <summary>
+/// The UA attribute IDs, with the numbers that are sent as the attribute ID.
+/// </summary>
+////////////////////////////////////////////////////////////////////////////////
+
+public enum AttributeId
+{
+    Value = 13,
+} // enum AttributeId
+
+} // namespace BriviNex.PicoOpc.UA
