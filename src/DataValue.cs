@@ -40,8 +40,10 @@ public struct DataValue
 
     internal static DataValue ReadBinary(Stream stream)
     {
-        // Each mask bit says whether its field follows. The fields come in bit order, so the reads
-        // below must keep this order. Absent fields keep the defaults set just below.
+        // Each mask bit says whether its field follows. The fields come in the order value, status
+        // code, source timestamp, source picoseconds, server timestamp, server picoseconds, which
+        // is not bit order (0x10 before 0x08), so the reads below must keep this order. Absent
+        // fields keep the defaults set just below.
         byte mask = stream.ReadFullByte();
         Variant variant = Variant.Null;
         UInt32 statusCode = 0u;
@@ -54,12 +56,12 @@ public struct DataValue
             statusCode = stream.ReadUInt32();
         if ((mask & 0x4) != 0) // has_source_timestamp
             sourceTimestamp = stream.ReadInt64();
-        if ((mask & 0x8) != 0) // has_server_timestamp
-            serverTimestamp = stream.ReadInt64();
         // The picosecond fields are read only to move the stream past them. Their values are not
         // kept, so they are lost on a read-then-write round trip.
         if ((mask & 0x10) != 0) // has_source_picoseconds
             stream.ReadUInt16();
+        if ((mask & 0x8) != 0) // has_server_timestamp
+            serverTimestamp = stream.ReadInt64();
         if ((mask & 0x20) != 0) // has_server_picoseconds
             stream.ReadUInt16();
 

@@ -37,6 +37,9 @@ namespace BriviNex.PicoOpc.UA.Tests
             });
 
             AssertValue(values[0], BuiltInType.Double, 21.5);
+            long now = DateTime.UtcNow.ToFileTimeUtc();
+            Assert.InRange(values[0].SourceTimestamp, now - TimeSpan.TicksPerDay, now + TimeSpan.TicksPerDay);
+            Assert.InRange(values[0].ServerTimestamp, now - TimeSpan.TicksPerDay, now + TimeSpan.TicksPerDay);
             AssertValue(values[1], BuiltInType.String, "robot");
             Assert.True(values[2].Variant.IsArray);
             AssertValue(values[2], BuiltInType.Int32, new object[] { 1, 2, 3 });
