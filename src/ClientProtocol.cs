@@ -248,21 +248,23 @@ namespace BriviNex.PicoOpc.UA
 
         /// <summary>
         /// GetBuffer indexes the raw buffer, which works because every caller writes its stream
-        /// from position 0. Each chunk has a 12-byte prefix: the 8-byte header plus the channel ID.
-        /// For example, a 100000-byte body goes out as a 'C' chunk of 65524 bytes (size 65536) and
-        /// an 'F' chunk of 34476 bytes (size 34488).
+        /// from position 0. The first chunk has a 12-byte prefix: the 8-byte header plus the channel
+        /// ID. Each later chunk also repeats the token ID and has a sequence header of its own, a
+        /// 24-byte prefix. For example, a 100000-byte body goes out as a 'C' chunk of 65524 bytes
+        /// (size 65536) and an 'F' chunk of 34476 bytes (size 34500).
         /// </summary>
         private async Task SendSecureConversationAsync(string messageType, MemoryStream dataStream)
         {
             dataStream.Seek(0, SeekOrigin.Begin);
             long dataLength = dataStream.Length;
             int index = 0;
+            uint prefixSize = 12;
 
             // The do-while sends at least one chunk, even for an empty body.
             do
             {
                 // Determine chunk length
-                int chunkDataSize = (int)Math.Min(dataLength, SendBufferSize - 12);
+                int chunkDataSize = (int)Math.Min(dataLength, SendBufferSize - prefixSize);
 
                 // Data steam of the chunk
                 MemoryStream chunkDataStream =
@@ -273,14 +275,21 @@ namespace BriviNex.PicoOpc.UA
                 dataLength -= chunkDataSize;
 
                 char isFinal = (dataLength == 0) ? 'F' : 'C';
-                uint messageSize = (uint)(12 + chunkDataSize);
+                uint messageSize = (uint)(prefixSize + chunkDataSize);
 
                 await SendHeaderAsync(messageType, isFinal, messageSize);
 
                 // Secure channel id
                 _stream.WriteUInt32(_secureChannelId);
+                if (prefixSize > 12)
+                {
+                    // Security token and sequence of a later chunk
+                    WriteSymmetricAlgorithmSecurityHeader(_stream, _securityTokenId);
+                    WriteSequenceHeader(_stream, ++_clientSequenceNumber, _requestId);
+                }
 
                 await chunkDataStream.CopyToAsync(_stream);
+                prefixSize = 24;
             }
             while (dataLength > 0);
         }
@@ -465,8 +474,16 @@ namespace BriviNex.PicoOpc.UA
                 if (assembledDataStream.Length + dataStream.Length > MaxMessageSize)
                 {
                     // The limit applies to the assembled total. Two full chunks of 65528 data
-                    // bytes give 131056 and pass, but a third exceeds 131072.
+                    // bytes give 131056 and pass; the 131040 bytes assembled from them plus a
+                    // third exceed 131072.
                     throw new ApplicationException("Message size maximum exceeded.");
+                }
+
+                // Every chunk after the first starts with its own channel ID, token ID and
+                // sequence header (16 bytes), which are skipped.
+                if (assembledDataStream.Length > 0)
+                {
+                    dataStream.Seek(16, SeekOrigin.Current);
                 }
 
                 // Copy into assembled data stream

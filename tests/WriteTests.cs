@@ -39,5 +39,28 @@ namespace BriviNex.PicoOpc.UA.Tests
             Assert.Equal(30.25, values[0].Variant.Value);
             Assert.Equal("arm", values[1].Variant.Value);
         }
+
+        [Fact]
+        public async Task WriteAndReadOverOneChunk()
+        {
+            var client = new Client();
+            await client.ConnectAsync(_server.Uri);
+            string text = new string('x', 40000);
+
+            uint[] statusCodes = await client.WriteAsync(new[] {
+                Write("Name", BuiltInType.String, text),
+                Write("Name", BuiltInType.String, text),
+            });
+            Assert.Equal(new[] { 0u, 0u }, statusCodes);
+
+            DataValue[] values = await client.ReadAsync(TimeSpan.Zero, new[] {
+                new ReadValueId(new NodeId("Name", 1)),
+                new ReadValueId(new NodeId("Name", 1)),
+            });
+            await client.DisconnectAsync();
+
+            Assert.Equal(text, values[0].Variant.Value);
+            Assert.Equal(text, values[1].Variant.Value);
+        }
     }
 }
