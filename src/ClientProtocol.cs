@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 using BriviNex.PicoOpc.UA.Internal;
@@ -444,7 +445,11 @@ namespace BriviNex.PicoOpc.UA
             char isFinal;
             do
             {
-                var (messageType, localIsFinal, dataStream) = await this.ReceiveMessageAsync();
+                // Socket timeouts don't apply to ReadAsync, so ReceiveTimeout bounds the wait here;
+                // 0 and Timeout.Infinite mean no limit.
+                var (messageType, localIsFinal, dataStream) = await this.ReceiveMessageAsync()
+                    .WaitAsync(TimeSpan.FromMilliseconds(
+                        this.ReceiveTimeout == 0 ? Timeout.Infinite : this.ReceiveTimeout));
                 isFinal = localIsFinal;
 
                 // Error indicators

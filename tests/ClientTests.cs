@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
@@ -79,6 +80,14 @@ namespace BriviNex.PicoOpc.UA.Tests
                 () => client.ConnectAsync(new Uri($"http://localhost:{_server.Uri.Port}")));
             await Assert.ThrowsAsync<SocketException>(
                 () => client.ConnectAsync(new Uri($"opc.tcp://localhost:{ServerFixture.FreePort()}")));
+            Assert.False(client.IsConnected);
+
+            var silentServer = new TcpListener(IPAddress.Loopback, 0);
+            silentServer.Start();
+            client.ReceiveTimeout = 1000;
+            await Assert.ThrowsAsync<TimeoutException>(() => client.ConnectAsync(
+                new Uri($"opc.tcp://localhost:{((IPEndPoint)silentServer.LocalEndpoint).Port}")));
+            silentServer.Stop();
             Assert.False(client.IsConnected);
 
             await Assert.ThrowsAsync<InvalidOperationException>(
