@@ -55,7 +55,7 @@ namespace BriviNex.PicoOpc.UA
             }
             // Arguments are checked before Wait so that errors are not wrapped in
             // AggregateException.
-            this.ConnectAsync(uri).Wait();
+            Task.Run(() => this.ConnectAsync(uri)).Wait();
         }
 
         public async Task ConnectAsync(Uri uri)
@@ -83,7 +83,7 @@ namespace BriviNex.PicoOpc.UA
 
         public void Disconnect()
         {
-            this.DisconnectAsync().Wait();
+            Task.Run(() => this.DisconnectAsync()).Wait();
         }
 
         public async Task DisconnectAsync()

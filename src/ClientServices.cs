@@ -19,7 +19,7 @@ namespace BriviNex.PicoOpc.UA
                 throw new ArgumentNullException("nodeToReadArray");
             }
 
-            return this.ReadAsync(maximumAge, nodeToReadArray).Result;
+            return Task.Run(() => this.ReadAsync(maximumAge, nodeToReadArray)).Result;
         }
 
         public async Task<DataValue[]> ReadAsync(TimeSpan maximumAge,
@@ -53,7 +53,7 @@ namespace BriviNex.PicoOpc.UA
                 throw new ArgumentNullException("writeValueArray");
             }
 
-            return this.WriteAsync(writeValueArray).Result;
+            return Task.Run(() => this.WriteAsync(writeValueArray)).Result;
         }
 
         public async Task<uint[]> WriteAsync(WriteValue[] writeValueArray)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 using BriviNex.PicoOpc.UA.Internal;
@@ -85,9 +86,9 @@ public struct Variant
             case BuiltInType.DataValue:
                 return (value is DataValue);
             case BuiltInType.Variant:
-                // A nested Variant is allowed only as an array element, and there any element
-                // value passes.
-                return inArray;
+                // A nested Variant is allowed only as an array element, and there each element
+                // must be a Variant.
+                return inArray && (value is Variant);
             default:
                 return true;
         } // switch
@@ -212,16 +213,17 @@ public struct Variant
 
     private static object[] ReadArray(Stream stream, BuiltInType builtInType, bool hasArrayDimensions)
     {
-        // When the stream can seek, the length is bounded by the bytes left before the array is
-        // allocated. On a non-seekable stream only the sign is checked.
+        // A length of -1 stands for a null array. When the stream can seek, the length is bounded
+        // by the bytes left. On a non-seekable stream only the sign is checked, so the elements
+        // are collected as they are read.
         int length = stream.ReadInt32();
-        if (length < 0)
+        if (length < -1)
             throw new ApplicationException("Array length negative.");
         if (stream.CanSeek && length > stream.Length - stream.Position)
             throw new ApplicationException("Array length exceeds available data.");
-        object[] array = new object[length];
+        List<object> array = (length == -1) ? null : new List<object>();
         for (int index = 0; index < length; index++)
-            array[index] = ReadBuiltIn(stream, builtInType, true);
+            array.Add(ReadBuiltIn(stream, builtInType, true));
         if (hasArrayDimensions)
         {
             // Dimensions are skipped, not kept, so the result is always a flat array. For example,
@@ -229,9 +231,10 @@ public struct Variant
             int dimensionCount = stream.ReadInt32();
             if (dimensionCount < 0)
                 throw new ApplicationException("Array dimensions length negative.");
-            stream.Seek(4L * dimensionCount, SeekOrigin.Current); // skip this data
+            for (int index = 0; index < dimensionCount; index++)
+                stream.ReadInt32(); // skip this data
         }
-        return array;
+        return array?.ToArray();
     } // ReadArray
 
     ////////////////////////////////////////////////////////////////////////////////
@@ -306,9 +309,10 @@ public struct Variant
 
     private static void WriteArray(Stream stream, BuiltInType builtInType, object[] array)
     {
-        // The element count goes first, then each element with no type byte of its own. Nested
-        // Variants are the exception, because Variant.WriteBinary writes their encoding byte.
-        int count = array.Length;
+        // The element count goes first (-1 for a null array), then each element with no type byte
+        // of its own. Nested Variants are the exception, because Variant.WriteBinary writes their
+        // encoding byte.
+        int count = array?.Length ?? -1;
         stream.WriteInt32(count);
         for(int index = 0; index < count; index++)
             WriteBuiltIn(stream, builtInType, array[index]);

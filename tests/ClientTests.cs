@@ -26,16 +26,21 @@ namespace BriviNex.PicoOpc.UA.Tests
         public void ConnectReadDisconnect()
         {
             var client = new Client();
-            client.Connect(_server.Uri);
-            Assert.True(client.IsConnected);
-
-            DataValue[] values = client.Read(TimeSpan.Zero, new[] {
-                new ReadValueId(new NodeId("Temperature", 1)),
-                new ReadValueId(new NodeId("Name", 1)),
-                new ReadValueId(new NodeId("Counts", 1)),
-                new ReadValueId(new NodeId(2258u)),
-                new ReadValueId(new NodeId("Unknown", 1)),
+            DataValue[] values = ServerFixture.OnBlockedThread(() =>
+            {
+                client.Connect(_server.Uri);
+                Assert.True(client.IsConnected);
+                DataValue[] read = client.Read(TimeSpan.Zero, new[] {
+                    new ReadValueId(new NodeId("Temperature", 1)),
+                    new ReadValueId(new NodeId("Name", 1)),
+                    new ReadValueId(new NodeId("Counts", 1)),
+                    new ReadValueId(new NodeId(2258u)),
+                    new ReadValueId(new NodeId("Unknown", 1)),
+                });
+                client.Disconnect();
+                return read;
             });
+            Assert.False(client.IsConnected);
 
             AssertValue(values[0], BuiltInType.Double, 21.5);
             long now = DateTime.UtcNow.ToFileTimeUtc();
@@ -46,9 +51,6 @@ namespace BriviNex.PicoOpc.UA.Tests
             AssertValue(values[2], BuiltInType.Int32, new object[] { 1, 2, 3 });
             Assert.Equal(BuiltInType.DateTime, values[3].Variant.BuiltInType);
             Assert.Equal(0x80340000u, values[4].StatusCode);
-
-            client.Disconnect();
-            Assert.False(client.IsConnected);
         }
 
         [Fact]

@@ -3,6 +3,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
 
 namespace BriviNex.PicoOpc.UA.Tests
 {
@@ -45,6 +48,28 @@ namespace BriviNex.PicoOpc.UA.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+
+        /// <summary>
+        /// Runs call on a thread whose synchronization context, like that of a UI thread blocked in
+        /// the call, never runs the work posted to it.
+        /// </summary>
+        public static T OnBlockedThread<T>(Func<T> call)
+        {
+            Task<T> task = Task.Factory.StartNew(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                return call();
+            }, TaskCreationOptions.LongRunning);
+            Assert.True(task.Wait(TimeSpan.FromSeconds(30)), "The call did not return.");
+            return task.Result;
+        }
+
+        private sealed class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+            }
         }
 
         public void Dispose()

@@ -13,9 +13,9 @@ namespace BriviNex.PicoOpc.UA.Tests
             _server = server;
         }
 
-        private static WriteValue Write(string name, BuiltInType builtInType, object value)
+        private static WriteValue Write(string name, BuiltInType builtInType, object value, bool isArray = false)
         {
-            return new WriteValue(new NodeId(name, 1), new DataValue(new Variant(builtInType, value)));
+            return new WriteValue(new NodeId(name, 1), new DataValue(new Variant(builtInType, value, isArray)));
         }
 
         [Fact]
@@ -24,20 +24,24 @@ namespace BriviNex.PicoOpc.UA.Tests
             var client = new Client();
             await client.ConnectAsync(_server.Uri);
 
-            uint[] statusCodes = client.Write(new[] {
+            uint[] statusCodes = ServerFixture.OnBlockedThread(() => client.Write(new[] {
                 Write("Temperature", BuiltInType.Double, 30.25),
                 Write("Name", BuiltInType.String, "arm"),
                 Write("Temperature", BuiltInType.String, "hot"),
-            });
+                Write("Counts", BuiltInType.Int32, null, true),
+            }));
             DataValue[] values = await client.ReadAsync(TimeSpan.Zero, new[] {
                 new ReadValueId(new NodeId("Temperature", 1)),
                 new ReadValueId(new NodeId("Name", 1)),
+                new ReadValueId(new NodeId("Counts", 1)),
             });
             await client.DisconnectAsync();
 
-            Assert.Equal(new[] { 0u, 0u, 0x80740000u }, statusCodes);
+            Assert.Equal(new[] { 0u, 0u, 0x80740000u, 0u }, statusCodes);
             Assert.Equal(30.25, values[0].Variant.Value);
             Assert.Equal("arm", values[1].Variant.Value);
+            Assert.True(values[2].Variant.IsArray);
+            Assert.Null(values[2].Variant.Value);
         }
 
         [Fact]

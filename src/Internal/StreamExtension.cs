@@ -31,7 +31,7 @@ namespace BriviNex.PicoOpc.UA.Internal
         }
         public static bool ReadBoolean(this Stream stream)
         {
-            return stream.ReadByte() != 0;
+            return stream.ReadFullByte() != 0;
         }
         public static byte[] ReadByteString(this Stream stream, int maximumLength = MaximumByteStringLength)
         {
