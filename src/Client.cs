@@ -2,8 +2,6 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 
-using BriviNex.PicoOpc.UA.Internal;
-
 namespace BriviNex.PicoOpc.UA
 {
     public sealed partial class Client

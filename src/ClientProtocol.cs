@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -45,8 +43,7 @@ namespace BriviNex.PicoOpc.UA
         /// </summary>
         private async Task SendMessageAsync(string messageType, char reserved, Stream dataStream)
         {
-            long dataLength = dataStream.Length;
-            uint messageSize = (uint)(8 + dataLength);
+            uint messageSize = (uint)(8 + dataStream.Length);
 
             // Message type
             await SendHeaderAsync(messageType, reserved, messageSize);
@@ -73,11 +70,10 @@ namespace BriviNex.PicoOpc.UA
             }
 
             // Header
-            char[] arrayIsFinal = new char[] { isFinal };
             // The header is three ASCII type letters, one flag letter, then the total size in four
             // bytes. A type shorter than three characters makes the write throw.
             await _stream.WriteAsync(Encoding.ASCII.GetBytes(messageType), 0, 3);
-            await _stream.WriteAsync(Encoding.ASCII.GetBytes(arrayIsFinal), 0, 1);
+            await _stream.WriteAsync(Encoding.ASCII.GetBytes(new[] { isFinal }), 0, 1);
             await _stream.WriteAsync(BitConverter.GetBytes(messageSize), 0, 4);
         }
 
@@ -234,7 +230,7 @@ namespace BriviNex.PicoOpc.UA
             WriteSequenceHeader(dataStream, _clientSequenceNumber, _requestId);
 
             // TypeId
-            NodeId.WriteBinary(dataStream, new NodeId((uint)typeId, 0));
+            NodeId.WriteBinary(dataStream, new NodeId(typeId, 0));
 
             // RequestHeader
             WriteRequestHeader(dataStream, _authenticationToken, requestHandle);
@@ -423,8 +419,7 @@ namespace BriviNex.PicoOpc.UA
 
         private static uint ReadSymmetricAlgorithmSecurityHeader(Stream stream)
         {
-            uint tokenId = stream.ReadUInt32();
-            return tokenId;
+            return stream.ReadUInt32();
         }
 
         private static void WriteSymmetricAlgorithmSecurityHeader(Stream stream, uint tokenId)
@@ -437,7 +432,7 @@ namespace BriviNex.PicoOpc.UA
         /// one message. ERR, and MSG with abort flag 'A', carry a status code and a reason and are
         /// turned into exceptions.
         /// </summary>
-        private async Task<System.IO.Stream> ReceiveMessageAndCheckAsync(string expectedMessageType,
+        private async Task<Stream> ReceiveMessageAndCheckAsync(string expectedMessageType,
             bool assembleChunks)
         {
             Stream assembledDataStream = new MemoryStream();
@@ -447,10 +442,9 @@ namespace BriviNex.PicoOpc.UA
             {
                 // Socket timeouts don't apply to ReadAsync, so ReceiveTimeout bounds the wait here;
                 // 0 and Timeout.Infinite mean no limit.
-                var (messageType, localIsFinal, dataStream) = await this.ReceiveMessageAsync()
+                (var messageType, isFinal, var dataStream) = await this.ReceiveMessageAsync()
                     .WaitAsync(TimeSpan.FromMilliseconds(
                         this.ReceiveTimeout == 0 ? Timeout.Infinite : this.ReceiveTimeout));
-                isFinal = localIsFinal;
 
                 // Error indicators
                 if (messageType == "ERR" ||

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 
 using BriviNex.PicoOpc.UA.Internal;
@@ -64,10 +63,8 @@ namespace BriviNex.PicoOpc.UA
         {
             Stream dataStream = await this.ReceiveServiceResponseAsync(464);
             // The session ID comes before the token in the response and must be read to reach it.
-            NodeId sessionId = NodeId.ReadBinary(dataStream);
-            NodeId authenticationToken = NodeId.ReadBinary(dataStream);
-
-            return authenticationToken;
+            NodeId.ReadBinary(dataStream);
+            return NodeId.ReadBinary(dataStream);
         }
 
         private Task SendCreateSessionRequestAsync(Uri endpointUrl)

@@ -15,11 +15,10 @@ namespace BriviNex.PicoOpc.UA
         /// </summary>
         private TcpClient CreateClient()
         {
-            var client = new TcpClient {
+            return new TcpClient {
                 ReceiveTimeout = this.ReceiveTimeout == Timeout.Infinite ? 0 : this.ReceiveTimeout,
                 SendTimeout = this.SendTimeout == Timeout.Infinite ? 0 : this.SendTimeout,
             };
-            return client;
         }
 
         private async Task OpenTransportAsync(Uri uri)

@@ -82,7 +82,7 @@ public struct DataValue
 
         if (!dataValue.Variant.IsNull)
             mask |= 0x1; // value
-        if (dataValue.StatusCode != (uint)0)
+        if (dataValue.StatusCode != 0)
             mask |= 0x2; // statusCode
         if (dataValue.SourceTimestamp != 0L)
             mask |= 0x4; // sourceTimestamp

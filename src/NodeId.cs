@@ -207,11 +207,10 @@ public struct NodeId
             } // String
             case NodeIdType.Guid:
             {
-                // The boxed Guid is unboxed through Guid? and then Value.
-                Guid? identifier = (Guid?)nodeId.Identifier;
+                Guid identifier = (Guid)nodeId.Identifier;
                 stream.WriteByte(NodeIdEncodingMask.GuidIdentifier);
                 stream.WriteUInt16(namespaceIndex);
-                stream.WriteGuid(identifier.Value);
+                stream.WriteGuid(identifier);
                 break;
             } // Guid
             case NodeIdType.Opaque:

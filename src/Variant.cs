@@ -181,8 +181,8 @@ public struct Variant
         BuiltInType builtInType = (BuiltInType)(encodingByte & 0x3f); // mask bottom 6 bits
         bool isArray = ((encodingByte & 0x80) != 0); // bit #8
         object value = (isArray ?
-            (object)ReadArray(stream, builtInType, (encodingByte & 0x40) != 0) : // has array dimensions bit #7
-            (object)ReadBuiltIn(stream, builtInType, false));
+            ReadArray(stream, builtInType, (encodingByte & 0x40) != 0) : // has array dimensions bit #7
+            ReadBuiltIn(stream, builtInType, false));
         return new Variant(builtInType, value, isArray);
     } // ReadBinary
 
