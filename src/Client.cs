@@ -92,7 +92,7 @@ namespace BriviNex.PicoOpc.UA
             // This is cleared before closing, so a failed close still leaves the client
             // disconnected.
             this.IsConnected = false;
-            await this.CloseSession();
+            await this.CloseSessionAsync();
         }
 
         private void CheckConnected()

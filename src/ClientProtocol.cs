@@ -41,12 +41,12 @@ namespace BriviNex.PicoOpc.UA
         /// The size counts the 8-byte header plus the body. For example, a 40-byte body is sent
         /// with size 48.
         /// </summary>
-        private async Task SendMessageAsync(string messageType, char reserved, Stream dataStream)
+        private async Task SendMessageAsync(string messageType, char isFinal, Stream dataStream)
         {
             uint messageSize = (uint)(8 + dataStream.Length);
 
             // Message type
-            await SendHeaderAsync(messageType, reserved, messageSize);
+            await SendHeaderAsync(messageType, isFinal, messageSize);
 
             // Data
             dataStream.Seek(0, SeekOrigin.Begin);
@@ -54,9 +54,9 @@ namespace BriviNex.PicoOpc.UA
         }
 
         /// <param name="isFinal">
-        /// Final messageChunk. </br>
-        /// F = Final messageChunk </br>
-        /// A = Final messageChunk when this is an abort </br>
+        /// Final messageChunk. <br/>
+        /// F = Final messageChunk <br/>
+        /// A = Final messageChunk when this is an abort <br/>
         /// C = There are more chunks to send
         /// </param>
         private async Task SendHeaderAsync(string messageType, char isFinal, uint messageSize)
@@ -451,9 +451,9 @@ namespace BriviNex.PicoOpc.UA
                     (messageType == "MSG" && isFinal == 'A'))
                 {
                     uint statusCode = dataStream.ReadUInt32();
-                    string text = dataStream.ReadString(4096);
+                    string reason = dataStream.ReadString(4096);
                     throw new ApplicationException(
-                        $"Error code {statusCode:X8}, reason: {text}");
+                        $"Error code {statusCode:X8}, reason: {reason}");
                 }
 
                 // Expected message type
@@ -463,13 +463,13 @@ namespace BriviNex.PicoOpc.UA
                         $"Message type '{expectedMessageType}' expected.");
                 }
 
-                // Check message type
+                // Check final indicator
                 if (messageType == "MSG" && isFinal != 'C' && isFinal != 'F')
                 {
                     throw new ApplicationException("Invalid final indicator.");
                 }
 
-                // Check chunk size
+                // Check message size
                 if (assembledDataStream.Length + dataStream.Length > MaxMessageSize)
                 {
                     // The limit applies to the assembled total. Two full chunks of 65528 data

@@ -36,7 +36,7 @@ namespace BriviNex.PicoOpc.UA
         /// Failures while closing the session are swallowed so the channel and socket are always
         /// closed.
         /// </summary>
-        private async Task CloseSession()
+        private async Task CloseSessionAsync()
         {
             try
             {
@@ -69,8 +69,8 @@ namespace BriviNex.PicoOpc.UA
 
         private Task SendCreateSessionRequestAsync(Uri endpointUrl)
         {
-            // Client nonce
-            string text = String.Format("PicoOpc-{0:X8}", Environment.TickCount);
+            // Session name and client nonce
+            string sessionName = String.Format("PicoOpc-{0:X8}", Environment.TickCount);
             byte[] nonce = new byte[32];
             _random.GetBytes(nonce);
 
@@ -82,7 +82,7 @@ namespace BriviNex.PicoOpc.UA
             // requested timeout in milliseconds, and the maximum response size.
             requestBodyStream.WriteString(null, MaximumStringLength);
             requestBodyStream.WriteString(endpointUrl.OriginalString, MaximumStringLength);
-            requestBodyStream.WriteString(text, MaximumStringLength);
+            requestBodyStream.WriteString(sessionName, MaximumStringLength);
             requestBodyStream.WriteByteString(nonce, MaximumByteStringLength);
             requestBodyStream.WriteString(null, MaximumStringLength);
             requestBodyStream.WriteDouble(this.SessionTimeout);
