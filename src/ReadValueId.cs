@@ -43,10 +43,10 @@ public struct ReadValueId
         NodeId.WriteBinary(stream, readValueId.NodeId);
         // The attribute ID goes out as a 32-bit integer.
         stream.WriteInt32((int)readValueId.AttributeId);
-        stream.WriteString(readValueId.IndexRange, 65536);
+        stream.WriteString(readValueId.IndexRange, Client.MaximumStringLength);
         stream.WriteUInt16(0);
             // dataEncoding namespace index - default encoding.
-        stream.WriteString(null, 65536);
+        stream.WriteString(null, Client.MaximumStringLength);
             // dataEncoding name - null indicates the default encoding.
     } // WriteBinary
 

@@ -275,13 +275,12 @@ public struct Variant
                 return stream.ReadDouble();
             case BuiltInType.String:
             case BuiltInType.XmlElement:
-                // String and XmlElement share the string read with a 65536 limit. ByteString uses
-                // the same limit.
-                return stream.ReadString(65536);
+                // String and XmlElement share the string read. ByteString's limit has the same size.
+                return stream.ReadString(Client.MaximumStringLength);
             case BuiltInType.Guid:
                 return stream.ReadGuid();
             case BuiltInType.ByteString:
-                return stream.ReadByteString(65536);
+                return stream.ReadByteString(Client.MaximumByteStringLength);
             case BuiltInType.NodeId:
                 return NodeId.ReadBinary(stream);
             // LocalizedText is carried as a plain string through the stream helpers, matching the
@@ -366,7 +365,7 @@ public struct Variant
                 break;
             case BuiltInType.String:
             case BuiltInType.XmlElement:
-                stream.WriteString((string)value, 65536);
+                stream.WriteString((string)value, Client.MaximumStringLength);
                 break;
             case BuiltInType.DateTime:
                 stream.WriteInt64((long)value);
@@ -375,7 +374,7 @@ public struct Variant
                 stream.WriteGuid((System.Guid)value);
                 break;
             case BuiltInType.ByteString:
-                stream.WriteByteString((byte[])value, 65536);
+                stream.WriteByteString((byte[])value, Client.MaximumByteStringLength);
                 break;
             case BuiltInType.NodeId:
                 NodeId.WriteBinary(stream, (NodeId)value);

@@ -44,7 +44,7 @@ public struct WriteValue
         // ReadValueId, no data encoding fields are written.
         NodeId.WriteBinary(stream, writeValue.NodeId);
         stream.WriteUInt32((uint)writeValue.AttributeId);
-        stream.WriteString(writeValue.IndexRange, 65536);
+        stream.WriteString(writeValue.IndexRange, Client.MaximumStringLength);
         DataValue.WriteBinary(stream, writeValue.DataValue);
     } // WriteBinary
 
